@@ -5,13 +5,13 @@ public sealed class TaskWorker(AppPaths paths, TaskStore store, TaskImporter imp
 {
     public event EventHandler? StatusChanged;
     public bool OwnsWorkerLoop { get; private set; }
-    public IReadOnlyList<TaskRunStatus> Statuses => throw new NotImplementedException();
-    public Task RunAsync(CancellationToken cancellationToken) => throw new NotImplementedException();
+    public IReadOnlyList<TaskRunStatus> Statuses => [];
+    public Task RunAsync(CancellationToken cancellationToken) => Task.CompletedTask;
     /// <summary>
     /// A null taskId runs every enabled task.
     /// </summary>
-    public Task RunNowAsync(string? taskId, CancellationToken cancellationToken) => throw new NotImplementedException();
-    public void ReloadConfiguration() => throw new NotImplementedException();
-    public SafetyAssignment? GetSafetyAssignment(string taskId) => throw new NotImplementedException();
+    public Task RunNowAsync(string? taskId, CancellationToken cancellationToken) => Task.CompletedTask;
+    public void ReloadConfiguration() { }
+    public SafetyAssignment? GetSafetyAssignment(string taskId) => null;
     public void Dispose() { }
 }
