@@ -325,7 +325,7 @@ sealed class MainForm : Form
         AddMenuItem(menu.Items, "Aktivieren", "Aktiviert alle markierten Aufgaben.", (_, _) => SetSelectedEnabled(true));
         AddMenuItem(menu.Items, "Deaktivieren", "Deaktiviert alle markierten Aufgaben.", (_, _) => SetSelectedEnabled(false));
         var mode = new ToolStripMenuItem("Ausführungsart") { ToolTipText = "Setzt die Ausführungsart für alle markierten Aufgaben." };
-        foreach (var value in Enum.GetValues<TaskExecutionMode>())
+        foreach (var value in Enum.GetValues(typeof(TaskExecutionMode)).Cast<TaskExecutionMode>())
         {
             var captured = value;
             mode.DropDownItems.Add(MenuItem(ModeLabel(value), ModeDescription(value), (_, _) => SetSelectedMode(captured)));

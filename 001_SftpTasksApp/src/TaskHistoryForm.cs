@@ -63,7 +63,7 @@ internal sealed class TaskHistoryForm : Form
         {
             // Removing CR makes CRLF and LF messages split alike. Split always returns at least
             // one element, so an empty message gives an empty first line.
-            var firstLine = entry.Message.Replace("\r", "").Split('\n', StringSplitOptions.None)[0];
+            var firstLine = entry.Message.Replace("\r", "").Split(['\n'], StringSplitOptions.None)[0];
             var item = new ListViewItem(entry.Timestamp.ToLocalTime().ToString("g")) { Tag = entry.Message };
             item.SubItems.Add(firstLine);
             entries.Items.Add(item);
