@@ -29,7 +29,8 @@ public class AppTests
         Application.DoEvents();
         Assert.Equal("Beta", F<Label>(form, "detailTitle").Text);
         Assert.Equal(dir, F<Dictionary<string, Control>>(form, "detailValues")["Lokaler Quellordner"].Text);
-        form.Close();
+        // Closing would hide the worker's owner to the tray; the tray's exit ends it.
+        form.GetType().GetMethod("ExitApplication", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, null);
 
         using var editor = new TaskEditorForm([profile], existingTasks: tasks);
         F<TextBox>(editor, "name").Text = "Gamma";
