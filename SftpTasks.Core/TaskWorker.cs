@@ -22,6 +22,7 @@ public sealed class TaskWorker(AppPaths paths, TaskStore store, TaskImporter imp
     private readonly RunHistoryStore history = new(paths);
     private TaskBundle bundle = new();
     private DateTime assignedDay;
+    private HashSet<string> dailyTasks = new(StringComparer.OrdinalIgnoreCase);
     private bool holdsSemaphore;
 
     public event EventHandler? StatusChanged;
@@ -185,14 +186,18 @@ public sealed class TaskWorker(AppPaths paths, TaskStore store, TaskImporter imp
     }
 
     /// <summary>
-    /// Daily tasks get today's primes; fixed tasks count from now. Unless renewed, a task whose
-    /// interval did not change keeps its next run.
+    /// Daily tasks get today's primes; fixed tasks count from now. Unless renewed, a daily task that
+    /// holds a prime of the current safety day keeps it, and a task whose interval did not change
+    /// keeps its next run.
     /// </summary>
     private void BuildAssignments(DateTimeOffset now, bool renew)
     {
         var eligible = bundle.Tasks.Where(x => x.Enabled && x.ExecutionMode is TaskExecutionMode.Automatic or TaskExecutionMode.IntervalOnly && x.SafetyIntervalMode != SafetyIntervalMode.None).ToList();
-        assignedDay = SafetyDay(now.LocalDateTime);
-        var primes = DailyPrimes(eligible.Where(x => x.SafetyIntervalMode == SafetyIntervalMode.Daily).Select(x => x.Id), now.LocalDateTime);
+        var daily = new HashSet<string>(eligible.Where(x => x.SafetyIntervalMode == SafetyIntervalMode.Daily).Select(x => x.Id), StringComparer.OrdinalIgnoreCase);
+        var sameDay = !renew && SafetyDay(now.LocalDateTime) == assignedDay;
+        var held = assignments.Where(x => sameDay && dailyTasks.Contains(x.Key) && daily.Contains(x.Key)).ToDictionary(x => x.Key, x => x.Value.IntervalMinutes, StringComparer.OrdinalIgnoreCase);
+        (assignedDay, dailyTasks) = (SafetyDay(now.LocalDateTime), daily);
+        var primes = DailyPrimes(daily, now.LocalDateTime, held);
         var previous = new Dictionary<string, SafetyAssignment>(assignments, StringComparer.OrdinalIgnoreCase);
         assignments.Clear();
         foreach (var task in eligible)
@@ -213,9 +218,10 @@ public sealed class TaskWorker(AppPaths paths, TaskStore store, TaskImporter imp
 
     /// <summary>
     /// Gives each task a prime number of minutes (31 to 241), different tasks different primes while
-    /// they last, the same for the same task set on the same safety day.
+    /// they last, the same for the same task set on the same safety day. Kept tasks keep theirs; the
+    /// others take the day's next primes that no kept task holds.
     /// </summary>
-    internal static Dictionary<string, int> DailyPrimes(IEnumerable<string> taskIds, DateTime localTime)
+    internal static Dictionary<string, int> DailyPrimes(IEnumerable<string> taskIds, DateTime localTime, IReadOnlyDictionary<string, int>? kept = null)
     {
         var day = SafetyDay(localTime);
         var primes = Enumerable.Range(31, 211).Where(n => Enumerable.Range(2, (int)Math.Sqrt(n) - 1).All(d => n % d != 0)).ToList();
@@ -225,8 +231,10 @@ public sealed class TaskWorker(AppPaths paths, TaskStore store, TaskImporter imp
             var other = random.Next(index + 1);
             (primes[index], primes[other]) = (primes[other], primes[index]);
         }
-        return taskIds.OrderBy(x => x, StringComparer.OrdinalIgnoreCase).Select((id, index) => (id, index))
-            .ToDictionary(x => x.id, x => primes[x.index % primes.Count], StringComparer.OrdinalIgnoreCase);
+        var held = kept ?? new Dictionary<string, int>();
+        var order = primes.Except(held.Values).Concat(primes).ToList();
+        return taskIds.OrderBy(x => x, StringComparer.OrdinalIgnoreCase).Where(x => !held.ContainsKey(x)).Select((id, index) => (id, minutes: order[index % order.Count]))
+            .Concat(held.Select(x => (id: x.Key, minutes: x.Value))).ToDictionary(x => x.id, x => x.minutes, StringComparer.OrdinalIgnoreCase);
     }
 
     public void Dispose()

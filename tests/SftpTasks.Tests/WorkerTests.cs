@@ -71,7 +71,7 @@ public class WorkerTests
     }
 
     [Fact]
-    public void DailyPrimesAreDistinctAndKeptUntil0113()
+    public async Task DailyPrimesAreDistinctAndKeptUntil0113()
     {
         var ids = Enumerable.Range(1, 6).Select(x => "t" + x).ToList();
         var today = TaskWorker.DailyPrimes(ids, new DateTime(2026, 12, 13, 10, 0, 0));
@@ -79,5 +79,20 @@ public class WorkerTests
         Assert.Equal(6, today.Values.Distinct().Count());
         Assert.Equal(today, TaskWorker.DailyPrimes(ids, new DateTime(2026, 12, 14, 1, 12, 0)));
         Assert.NotEqual(today, TaskWorker.DailyPrimes(ids, new DateTime(2026, 12, 14, 1, 13, 0)));
+
+        // A task added later takes a free prime; the first keeps its prime and next run.
+        var (paths, profile, local) = (TestEnv.Paths(), TestEnv.Profile(), TestEnv.TempDir());
+        var store = new TaskStore(paths);
+        store.Save(new TaskBundle { Profiles = [profile], Tasks = [Task("b", profile, local)] });
+        using var worker = Worker(paths, Guid.NewGuid().ToString());
+        using var stop = new CancellationTokenSource();
+        var loop = worker.RunAsync(stop.Token);
+        var first = worker.GetSafetyAssignment("b")!;
+        store.UpsertTask(Task("a", profile, local));
+        worker.ReloadConfiguration();
+        Assert.Equal((first.IntervalMinutes, first.NextRunAt), (worker.GetSafetyAssignment("b")!.IntervalMinutes, worker.GetSafetyAssignment("b")!.NextRunAt));
+        Assert.NotEqual(first.IntervalMinutes, worker.GetSafetyAssignment("a")!.IntervalMinutes);
+        stop.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => loop);
     }
 }
