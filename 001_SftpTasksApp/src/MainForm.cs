@@ -298,6 +298,9 @@ sealed class MainForm : Form
             };
             menu.Items.Add(item);
         }
+        // The menu is built anew on each click, so it is disposed once closed. The dispose waits
+        // for the message loop, so a clicked item's handlers still run first.
+        menu.Closed += (_, _) => BeginInvoke(menu.Dispose);
         menu.Show(control, new(0, control.Height));
     }
 
@@ -868,18 +871,20 @@ sealed class MainForm : Form
     private void OnFormClosing(object? sender, FormClosingEventArgs args)
     {
         if (allowClose) return;
-        // A window that does not own the worker loop really closes. The owner hides to the tray
-        // instead, so monitoring continues.
-        if (!worker.OwnsWorkerLoop)
+        // A window that does not own the worker loop really closes, and so does every window when
+        // Windows signs out or shuts down. Otherwise the owner hides to the tray, so monitoring continues.
+        if (!worker.OwnsWorkerLoop || args.CloseReason == CloseReason.WindowsShutDown)
         {
             allowClose = true;
             refreshTimer.Stop();
             cancellation.Cancel();
             tray.Visible = false;
+            // An owner closed by Windows ends its worker loop as ExitApplication does.
+            if (worker.OwnsWorkerLoop) worker.Dispose();
             return;
         }
-        // Cancelling the close keeps the form and its worker alive. Only ExitApplication sets
-        // allowClose to end the process.
+        // Cancelling the close keeps the form and its worker alive. Only ExitApplication or a close
+        // by Windows sets allowClose to end the process.
         args.Cancel = true;
         Hide();
         tray.ShowBalloonTip(2_000, "SFTP Aufgaben", "Die Überwachung läuft im Hintergrund weiter.", ToolTipIcon.Info);

@@ -26,7 +26,7 @@ internal static class PreviewDialog
             Font = new Font("Segoe UI", 9),
             Icon = LogoIconFactory.CreateIcon(32)
         };
-        var tips = new ToolTip { AutoPopDelay = 12000, ShowAlways = true };
+        using var tips = new ToolTip { AutoPopDelay = 12000, ShowAlways = true };
         var warning = new Panel { Dock = DockStyle.Top, Height = 104, Padding = new Padding(16), BackColor = Color.FromArgb(255, 248, 224) };
         var icon = new PictureBox { Image = SystemIcons.Warning.ToBitmap(), SizeMode = PictureBoxSizeMode.CenterImage, Dock = DockStyle.Left, Width = 48 };
         var text = new Label { Text = explanation, Dock = DockStyle.Fill, AutoEllipsis = true, Padding = new Padding(10, 2, 2, 2) };

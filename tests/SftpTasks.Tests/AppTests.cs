@@ -29,8 +29,16 @@ public class AppTests
         Application.DoEvents();
         Assert.Equal("Beta", F<Label>(form, "detailTitle").Text);
         Assert.Equal(dir, F<Dictionary<string, Control>>(form, "detailValues")["Lokaler Quellordner"].Text);
-        // Closing would hide the worker's owner to the tray; the tray's exit ends it.
-        form.GetType().GetMethod("ExitApplication", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, null);
+        // A user's close hides the worker's owner to the tray; a sign-out or shutdown closes it.
+        FormClosingEventArgs Closing(CloseReason reason)
+        {
+            var args = new FormClosingEventArgs(reason, false);
+            form.GetType().GetMethod("OnFormClosing", BindingFlags.NonPublic | BindingFlags.Instance, null, [typeof(FormClosingEventArgs)], null)!.Invoke(form, [args]);
+            return args;
+        }
+        Assert.True(Closing(CloseReason.UserClosing).Cancel);
+        Assert.False(Closing(CloseReason.WindowsShutDown).Cancel);
+        form.Close();
 
         using var editor = new TaskEditorForm([profile], existingTasks: tasks);
         F<TextBox>(editor, "name").Text = "Gamma";
